@@ -11,6 +11,8 @@ namespace Wendigo;
 internal static class Frost
 {
     internal static float Gauge;
+    // Set on the bitten player's client: until then its gaze no longer fills the gauge.
+    internal static float SpareUntil;
     private static float frozenUntil;
     private static int lastFrame = -1;
     private static bool reported;
@@ -34,7 +36,7 @@ internal static class Frost
         // The nearest watcher, so fill time can be scaled by distance. Resolved once here, used twice.
         WendigoAI near = null;
         float nearDist = 999f;
-        if (alive && !frozenNow)
+        if (alive && !frozenNow && Time.time >= SpareUntil)
         {
             var cam = Camera.main;
             var origin = cam ? cam.transform.position : me.transform.position + Vector3.up * 1.5f;

@@ -213,7 +213,7 @@ namespace Wendigo
             content.hideFlags = HideFlags.DontUnloadUnusedAsset;
             AccessTools.Field(typeof(EnemyContent), "_setup").SetValue(content, Setup);
             AccessTools.Field(typeof(EnemyContent), "_spawnObjects").SetValue(content, new List<GameObject> { Prefab });
-            Modules.Enemies.RegisterEnemy(content);
+            REPOLib.Modules.Enemies.RegisterEnemy(content);
         }
 
         private static GameObject holder;
@@ -279,7 +279,7 @@ namespace Wendigo
                 }
                 handledLevel = level;
                 WendigoAI.SkipTeleportUntil = Time.time + 5f;
-                Modules.Enemies.SpawnEnemy(Setup, pos, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f), false);
+                REPOLib.Modules.Enemies.SpawnEnemy(Setup, pos, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f), false);
                 Log.LogInfo($"[{NAME}] Bonus copy spawned at {pos}.");
             }
             catch (Exception e)
@@ -345,7 +345,7 @@ namespace Wendigo
                 else
                 {
                     WendigoAI.SkipTeleportUntil = Time.time + 5f;
-                    Modules.Enemies.SpawnEnemy(Setup, pos, Quaternion.LookRotation(-fwd), false);
+                    REPOLib.Modules.Enemies.SpawnEnemy(Setup, pos, Quaternion.LookRotation(-fwd), false);
                     handledLevel = LevelGenerator.Instance;
                     Log.LogInfo($"[Debug] {NAME} spawned at {pos}.");
                 }
