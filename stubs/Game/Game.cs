@@ -175,12 +175,13 @@ public class EnemyNavMeshAgent : MonoBehaviour
     public void OverrideAgent(float speed, float acceleration, float time) { this.speed = speed; overrideUntil = Time.time + time; }
     public void Stop(float time) { stopUntil = Time.time + time; moving = false; AgentVelocity = Vector3.zero; }
 
-    /// Walks straight to the destination.
+    /// Walks straight to the destination, on the floor it stands on.
     private void Update()
     {
         AgentVelocity = Vector3.zero;
         if (!moving || Time.time < stopUntil || Time.deltaTime <= 0f) return;
         var to = destination - transform.position;
+        to.y = 0f;
         var step = (Time.time < overrideUntil ? speed : DefaultSpeed) * Time.deltaTime;
         var move = to.magnitude <= step ? to : to.normalized * step;
         transform.position += move;

@@ -8,7 +8,7 @@ namespace REPOLib.Objects.Sdk
 {
     public class EnemyContent : ScriptableObject
     {
-        [SerializeField] private EnemySetup _setup;
+        [SerializeField] private EnemySetup _setup = null;
         [SerializeField] private List<GameObject> _spawnObjects = new List<GameObject>();
         public EnemySetup Setup => _setup;
         public IReadOnlyList<GameObject> SpawnObjects => _spawnObjects;

@@ -71,13 +71,12 @@ namespace StandIn
             foreach (var b in Live()) if (b.started && b.isActiveAndEnabled) Scene.Send(b, message);
         }
 
-        /// A fresh scene: every object destroyed, the clock and keys at zero, the game's state reset.
+        /// A fresh scene: every object destroyed, no key pressed, the game's state reset. The clock
+        /// goes on, as it does across scenes.
         public static void Clear()
         {
             Scene.Clear();
             Physics.Reset();
-            Time.time = Time.unscaledTime = Time.deltaTime = 0f;
-            Time.frameCount = 0;
             next.Clear();
             Input.Down.Clear();
             ResetGame();
