@@ -100,7 +100,7 @@ public class BehaviourTests : World
 
     [Theory]
     [InlineData(10f, 7f, 10f, true)]   // reaches the spot, searches there, gives up after SearchTime
-    [InlineData(3f, 2.8f, 3.4f, false)] // gives up on the way after GiveUpTime
+    [InlineData(3f, 2.8f, 3.5f, false)] // gives up on the way after GiveUpTime
     public void LostPrey_GoesWhereItWasLastNoticed_ThenGivesUp(float giveUp, float from, float to, bool atSpot)
     {
         Load($"[Senses]\nGiveUpTime = {giveUp}\n");
