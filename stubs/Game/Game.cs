@@ -257,14 +257,9 @@ public class EnemyParent : MonoBehaviour
     public Difficulty difficulty;
     public float SpawnedTimeMin, SpawnedTimeMax, DespawnedTimeMin, DespawnedTimeMax;
     public bool Spawned;
-    public Enemy Enemy;
     private GameObject enable;
 
-    private void Awake()
-    {
-        enable = transform.Find("Enable")?.gameObject;
-        if (!Enemy) Enemy = GetComponentInChildren<Enemy>(true);
-    }
+    private void Awake() { enable = transform.Find("Enable")?.gameObject; }
 
     public void Spawn()
     {

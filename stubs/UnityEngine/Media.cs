@@ -52,13 +52,7 @@ namespace UnityEngine
     {
         private static Texture2D white;
         private Color32[] pixels;
-        public int width { get; }
-        public int height { get; }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
-        {
-            this.width = width; this.height = height;
-            pixels = new Color32[width * height];
-        }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { pixels = new Color32[width * height]; }
         public static Texture2D whiteTexture
         {
             get
@@ -70,7 +64,6 @@ namespace UnityEngine
             }
         }
         public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
@@ -89,11 +82,8 @@ namespace UnityEngine
         public int renderQueue = 2000;
         public Material(Shader shader) { this.shader = shader; }
         public void SetFloat(string key, float value) => floats[key] = value;
-        public float GetFloat(string key) => floats.TryGetValue(key, out var v) ? v : 0f;
         public void SetColor(string key, Color value) => colors[key] = value;
-        public Color GetColor(string key) => colors.TryGetValue(key, out var v) ? v : Color.black;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public class Mesh : Object
@@ -106,7 +96,6 @@ namespace UnityEngine
             set { while (triangles.Count < value) triangles.Add(new int[0]); if (triangles.Count > value) triangles.RemoveRange(value, triangles.Count - value); }
         }
         public void SetTriangles(int[] indices, int submesh) => triangles[submesh] = (int[])indices.Clone();
-        public int[] GetTriangles(int submesh) => (int[])triangles[submesh].Clone();
     }
 
     public class MeshFilter : Component
@@ -205,7 +194,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
         public void Invoke() { foreach (var l in listeners.ToArray()) l(); }
     }
 }
