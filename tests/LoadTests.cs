@@ -74,14 +74,14 @@ public class LoadTests : World
     [Fact]
     public void Tier_SetsTheOrbSizeOfTheBuiltEnemy()
     {
-        Load("[Spawn]\nDifficultyTier = 1\n");
-        Assert.Equal(EnemyParent.Difficulty.Difficulty1, Plugin.Prefab.GetComponent<EnemyParent>().difficulty);
+        Load("[Spawn]\nDifficultyTier = 2\n");
+        Assert.Equal(EnemyParent.Difficulty.Difficulty2, Plugin.Prefab.GetComponent<EnemyParent>().difficulty);
         Level();
         Me(new Vector3(40f, 0f, 40f));
         var ai = Spawn(Vector3.zero);
         Host.Frame();
         ai.GetComponent<EnemyHealth>().Hurt(10000);
         var orb = Assert.Single(Object.FindObjectsOfType<EnemyValuable>());
-        Assert.Equal(0.3f, orb.transform.localScale.x, 3);
+        Assert.Equal(0.45f, orb.transform.localScale.x, 3);
     }
 }
