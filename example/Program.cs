@@ -5,7 +5,9 @@ using System.Collections.Generic;
 using StandIn;
 using UnityEngine;
 
-var plugin = Host.LoadPlugin<Wendigo.Plugin>();
+// The same draws every start, so the run shows the same minute.
+UnityEngine.Random.InitState(1);
+Host.LoadPlugin<Wendigo.Plugin>();
 
 var points = new List<Vector3>();
 for (var x = 0; x < 5; x++)
