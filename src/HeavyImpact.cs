@@ -8,8 +8,7 @@ namespace Wendigo;
 /// </summary>
 public class HeavyImpact : MonoBehaviour
 {
-    internal static float MinMass = 2f;
-    internal static float MinSpeed = 4f;
+    internal static float MinMass, MinSpeed;
     internal IHeavyHit ai;
 
     private void OnCollisionEnter(Collision c)

@@ -56,15 +56,20 @@ public class FrostTests : World
         Assert.Equal(g - 0.2f, Frost.Gauge, 2);
     }
 
+    /// The local player at (0, 0, 5), frozen in ice that breaks after that many hits.
+    private static IceBlock FrozenInIce(int hits)
+    {
+        Load($"[Frost]\nIceHits = {hits}\n");
+        Level();
+        var me = Me(new Vector3(0f, 0f, 5f));
+        Spawn(new Vector3(20f, 0f, 20f)).ReportFrozen(me);
+        return Assert.Single(Object.FindObjectsOfType<IceBlock>());
+    }
+
     [Fact]
     public void Ice_HitsByTeammatesCrackThenShatterIt()
     {
-        Load("[Frost]\nIceHits = 2\n");
-        Level();
-        var me = Me(new Vector3(0f, 0f, 5f));
-        var ai = Spawn(new Vector3(20f, 0f, 20f));
-        ai.ReportFrozen(me);
-        var ice = Assert.Single(Object.FindObjectsOfType<IceBlock>());
+        var ice = FrozenInIce(2);
         var size = ice.transform.localScale.x;
         Crate(new Vector3(2f, 1f, 5f), new Vector3(-6f, 0f, 0f), 1f);
         Host.Run(0.5f);
@@ -80,12 +85,7 @@ public class FrostTests : World
     [Fact]
     public void Ice_CountsFastGrabbableBodiesOnce_PerPointFourSeconds()
     {
-        Load("[Frost]\nIceHits = 3\n");
-        Level();
-        var me = Me(new Vector3(0f, 0f, 5f));
-        var ai = Spawn(new Vector3(20f, 0f, 20f));
-        ai.ReportFrozen(me);
-        var ice = Assert.Single(Object.FindObjectsOfType<IceBlock>());
+        var ice = FrozenInIce(3);
         var slow = Crate(new Vector3(9f, 0f, 9f), new Vector3(2f, 0f, 0f), 1f).GetComponent<Collider>();
         var fast = Crate(new Vector3(9f, 0f, 9f), new Vector3(3f, 0f, 0f), 1f).GetComponent<Collider>();
         var tumble = Crate(new Vector3(9f, 0f, 9f), new Vector3(9f, 0f, 0f), 1f);
