@@ -130,7 +130,7 @@ namespace Wendigo
             Setup.levelsCompletedMax = 10;
             var preset = ScriptableObject.CreateInstance<RarityPreset>();
             preset.name = "Wendigo Rarity";
-            preset.chance = Mathf.Max(1f, CfgPoolWeight.Value);
+            preset.chance = CfgPoolWeight.Value;
             preset.hideFlags = HideFlags.DontUnloadUnusedAsset;
             Setup.rarityPreset = preset;
             var enemy = ScriptableObject.CreateInstance<EnemyContent>();

@@ -205,7 +205,7 @@ namespace Wendigo
             Setup.levelsCompletedMax = 10;
             var rarity = ScriptableObject.CreateInstance<RarityPreset>();
             rarity.name = "Wendigo Rarity";
-            rarity.chance = Mathf.Max(1f, CfgPoolWeight.Value);   // out of the sum of the level's monsters' chances (vanilla: 100 each)
+            rarity.chance = CfgPoolWeight.Value;   // out of the sum of the level's monsters' chances (vanilla: 100 each)
             rarity.hideFlags = HideFlags.DontUnloadUnusedAsset;
             Setup.rarityPreset = rarity;
             var content = ScriptableObject.CreateInstance<EnemyContent>();

@@ -17,11 +17,12 @@ public class LoadTests : World
         var setup = Assert.Single(Enemies.RegisteredEnemies);
         Assert.Same(Plugin.Setup, setup);
         Assert.Same(Plugin.Prefab, Assert.Single(setup.spawnObjects).Prefab);
-        // A weight of 0 still gives the rarity a chance of 1.
-        Assert.Equal(1f, setup.rarityPreset.chance);
+        // A weight of 0: the normal monster draw never picks it.
+        Assert.Equal(0f, setup.rarityPreset.chance);
 
         Level();
         Me(new Vector3(40f, 0f, 40f));
+        Assert.Empty(Host.DrawEnemy());
         var ai = Spawn(Vector3.zero);
         Host.Frame();
         Assert.False(Logged("hierarchy incomplete"));

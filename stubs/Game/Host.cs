@@ -88,8 +88,9 @@ namespace StandIn
             var roll = Random.Range(0f, total);
             foreach (var s in Enemies.RegisteredEnemies)
             {
-                roll -= s.rarityPreset ? s.rarityPreset.chance : 0f;
-                if (roll <= 0f) return Enemies.SpawnEnemy(s, Vector3.zero, Quaternion.identity, false);
+                var chance = s.rarityPreset ? s.rarityPreset.chance : 0f;
+                if (roll < chance) return Enemies.SpawnEnemy(s, Vector3.zero, Quaternion.identity, false);
+                roll -= chance;
             }
             return new List<EnemyParent>();
         }
