@@ -16,7 +16,7 @@ namespace Wendigo
     /// WENDIGO: an enemy registered through REPOLib. Binds its settings, builds and registers its
     /// prefab, spawns an optional bonus copy per level and offers the host a debug spawn key.
     /// </summary>
-    [BepInPlugin("zenmelia.repo.wendigo", "Wendigo", "1.1.1")]
+    [BepInPlugin(GUID, NAME, VERSION)]
     [BepInDependency("REPOLib", BepInDependency.DependencyFlags.HardDependency)]
     public class Plugin : BaseUnityPlugin
     {
