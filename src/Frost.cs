@@ -276,10 +276,10 @@ internal static class Frost
             // crossing streaks from adding up.
             for (float t = 0; t < len; t += 0.7f)
             {
-                var px_ = (int)(x + Mathf.Cos(d) * t);
+                var px = (int)(x + Mathf.Cos(d) * t);
                 var py = (int)(y + Mathf.Sin(d) * t);
-                if (px_ < 0 || py < 0 || px_ >= n || py >= n) break;
-                seeds[py * n + px_] = Mathf.Max(seeds[py * n + px_], peak * (1f - t / len));
+                if (px < 0 || py < 0 || px >= n || py >= n) break;
+                seeds[py * n + px] = Mathf.Max(seeds[py * n + px], peak * (1f - t / len));
                 if (t > 10 && rng.NextDouble() < 0.02) d += (float)(rng.NextDouble() - 0.5) * 0.9f;
             }
         }

@@ -200,8 +200,8 @@ namespace Wendigo
                 foreach (Transform tr in model.GetComponentsInChildren<Transform>(true))
                     if (Array.IndexOf(ModelLayout.Parts, tr.name) >= 0) J[tr.name] = tr;
                 eyeLight = model.GetComponentInChildren<Light>(true);
-                Transform ant = model.Find("Wendigo Wind");
-                windSrc = ant ? ant.GetComponent<AudioSource>() : null;
+                Transform windT = model.Find("Wendigo Wind");
+                windSrc = windT ? windT.GetComponent<AudioSource>() : null;
                 wind = Snd.Loop(Sounds.Wind, windSrc, 0.5f);
             }
 
@@ -428,7 +428,7 @@ namespace Wendigo
 
                 case State.Bite:
                     // Entry resets the one-shot flags. The bite resolves once at 0.38 s and the
-                    // state ends at 0.95 s, which matches the serve curve in Animate.
+                    // state ends at 0.95 s, which matches the lunge curve in Animate.
                     if (stateImpulse) { stateImpulse = false; bitDone = false; bitSomeone = false; }
                     Halt();
                     if (U.Valid(target)) Face(target.transform.position - erb.transform.position, dt, 14f);
@@ -940,22 +940,22 @@ namespace Wendigo
 
             // Footsteps follow where the body really moved.
             Vector3 pos = erb.transform.position;
-            // Speed over 15 m/s counts as a teleport and adds no stride. plain reaches 1 at 1.6
+            // Speed over 15 m/s counts as a teleport and adds no stride. walk reaches 1 at 1.6
             // m/s.
             Vector3 dv = U.Flat(pos - lastVisPos);
             lastVisPos = pos;
             float v = dv.magnitude / dt;
             if (v > 15f) { v = 0f; dv = Vector3.zero; } // a teleport
             bodySpeed = U.Damp(bodySpeed, v, 6f, dt);
-            float plain = Mathf.Clamp01(bodySpeed / 1.6f);
+            float walk = Mathf.Clamp01(bodySpeed / 1.6f);
             // One full stride cycle covers 1.9 m. The sine changes sign every π, which gives two
-            // footsteps per cycle (0.95 m each), heard only when plain > 0.2.
+            // footsteps per cycle (0.95 m each), heard only when walk > 0.2.
             walkPhase += dv.magnitude / 1.9f * Mathf.PI * 2f;
             float stride = Mathf.Sin(walkPhase);
             float recover = Mathf.Cos(walkPhase);
 
             // A footfall whenever a foot crosses the middle of its stride.
-            if (plain > 0.2f && Mathf.Sign(stride) != Mathf.Sign(lastStepSin))
+            if (walk > 0.2f && Mathf.Sign(stride) != Mathf.Sign(lastStepSin))
                 Snd.Play(Sounds.Step, pos - Vector3.up * 0.45f, 0.55f, UnityEngine.Random.Range(0.85f, 1.1f));
             // Kept even when no step plays, so a step fires only on a fresh crossing.
             lastStepSin = stride;
@@ -964,21 +964,21 @@ namespace Wendigo
             float brood = Mathf.Sin(t * 1.7f);
 
             // Hunched base pose with the walk cycle on top.
-            P("pelvis", 12f, 6f * plain * stride, 0f);
+            P("pelvis", 12f, 6f * walk * stride, 0f);
             // Set after pelvis and before meta, because meta reads the thigh values just written.
-            P("torso", 30f + 2f * brood, -8f * plain * stride, 4f);
-            P("thigh_l", -18f - 22f * plain * stride, 0f, 0f);
-            P("thigh_r", -18f + 22f * plain * stride, 0f, 0f);
-            P("shin_l", 36f + 22f * plain * Mathf.Max(0f, recover), 0f, 0f);
-            P("shin_r", 36f + 22f * plain * Mathf.Max(0f, -recover), 0f, 0f);
-            // This counteracts the thigh swing: with plain 1 and stride 1, thigh_l is −40 and
+            P("torso", 30f + 2f * brood, -8f * walk * stride, 4f);
+            P("thigh_l", -18f - 22f * walk * stride, 0f, 0f);
+            P("thigh_r", -18f + 22f * walk * stride, 0f, 0f);
+            P("shin_l", 36f + 22f * walk * Mathf.Max(0f, recover), 0f, 0f);
+            P("shin_r", 36f + 22f * walk * Mathf.Max(0f, -recover), 0f, 0f);
+            // This counteracts the thigh swing: with walk 1 and stride 1, thigh_l is −40 and
             // meta_l is −26 − 0.6 × (−22) = −12.8.
             P("meta_l", -26f - 0.6f * (pose["thigh_l"].x + 18f), 0f, 0f);
             P("meta_r", -26f - 0.6f * (pose["thigh_r"].x + 18f), 0f, 0f);
-            P("upperarm_l", -24f + 16f * plain * stride, 0f, 10f);
+            P("upperarm_l", -24f + 16f * walk * stride, 0f, 10f);
             P("forearm_l", -30f - 8f * brood, 0f, 0f);
             P("hand_l", -12f, 0f, 0f);
-            P("upperarm_r", -36f - 16f * plain * stride, 0f, -8f);
+            P("upperarm_r", -36f - 16f * walk * stride, 0f, -8f);
             P("forearm_r", -36f - 8f * brood, 0f, 0f);
             P("hand_r", -18f, 0f, 0f);
             float yaw = 0f, pitch = -36f;
@@ -1011,36 +1011,36 @@ namespace Wendigo
                     // Ramps in over 0.10–0.38 s to peak when the bite resolves, and out over
                     // 0.5–0.9 s before the state ends at 0.95 s. The jaw opens toward 48° and
                     // snaps to 4° at 0.36 s.
-                    float serve = U.Smooth(0.10f, 0.38f, st) * (1f - U.Smooth(0.5f, 0.9f, st));
-                    Blend("torso", 55f, 0f, 0f, serve);
-                    Blend("pelvis", 20f, 0f, 0f, serve);
-                    Blend("upperarm_l", -85f, 0f, +20f, serve);
-                    Blend("upperarm_r", -85f, 0f, -20f, serve);
-                    Blend("forearm_l", -50f, 0f, 0f, serve);
-                    Blend("forearm_r", -50f, 0f, 0f, serve);
+                    float lunge = U.Smooth(0.10f, 0.38f, st) * (1f - U.Smooth(0.5f, 0.9f, st));
+                    Blend("torso", 55f, 0f, 0f, lunge);
+                    Blend("pelvis", 20f, 0f, 0f, lunge);
+                    Blend("upperarm_l", -85f, 0f, +20f, lunge);
+                    Blend("upperarm_r", -85f, 0f, -20f, lunge);
+                    Blend("forearm_l", -50f, 0f, 0f, lunge);
+                    Blend("forearm_r", -50f, 0f, 0f, lunge);
                     snapJaw = Mathf.Lerp(snapJaw, st < 0.36f ? 48f : 4f, U.Smooth(0.05f, 0.30f, st));
                     break;
 
                 case State.Stunned:
                     // The slump blends in over 0.4 s while the sines wobble the torso and head.
-                    float by = U.Smooth(0f, 0.4f, st);
-                    Blend("torso", 50f, 10f * Mathf.Sin(t * 4f), 8f * Mathf.Sin(t * 3f), by);
-                    Blend("head", -10f + 15f * Mathf.Sin(t * 6f), 25f * Mathf.Sin(t * 2.5f), 15f * Mathf.Sin(t * 5f), by);
-                    Blend("thigh_l", -40f, 0f, 0f, by);
-                    Blend("thigh_r", -40f, 0f, 0f, by);
-                    Blend("shin_l", 75f, 0f, 0f, by);
-                    Blend("shin_r", 75f, 0f, 0f, by);
-                    Blend("upperarm_l", 5f, 0f, 15f, by);
-                    Blend("upperarm_r", 5f, 0f, -15f, by);
+                    float slump = U.Smooth(0f, 0.4f, st);
+                    Blend("torso", 50f, 10f * Mathf.Sin(t * 4f), 8f * Mathf.Sin(t * 3f), slump);
+                    Blend("head", -10f + 15f * Mathf.Sin(t * 6f), 25f * Mathf.Sin(t * 2.5f), 15f * Mathf.Sin(t * 5f), slump);
+                    Blend("thigh_l", -40f, 0f, 0f, slump);
+                    Blend("thigh_r", -40f, 0f, 0f, slump);
+                    Blend("shin_l", 75f, 0f, 0f, slump);
+                    Blend("shin_r", 75f, 0f, 0f, slump);
+                    Blend("upperarm_l", 5f, 0f, 15f, slump);
+                    Blend("upperarm_r", 5f, 0f, -15f, slump);
                     snapJaw = 25f;
                     break;
 
                 case State.Spawn:
                     // The hunched spawn pose fades out between 0.6 and 2 s, matching the 2 s Spawn
                     // timer.
-                    float up = 1f - U.Smooth(0.6f, 2f, st);
-                    Blend("torso", 70f, 0f, 0f, up);
-                    Blend("head", 20f, 0f, 0f, up);
+                    float hunch = 1f - U.Smooth(0.6f, 2f, st);
+                    Blend("torso", 70f, 0f, 0f, hunch);
+                    Blend("head", 20f, 0f, 0f, hunch);
                     break;
             }
 
@@ -1050,7 +1050,7 @@ namespace Wendigo
                 if (J.TryGetValue(kv.Key, out Transform tr)) tr.localRotation = Quaternion.Euler(kv.Value);
 
             // The model sits 0.6 m below the body and dips up to 2.5 cm more with each stride.
-            model.localPosition = new Vector3(0f, -0.6f - 0.025f * plain * Mathf.Abs(recover), 0f);
+            model.localPosition = new Vector3(0f, -0.6f - 0.025f * walk * Mathf.Abs(recover), 0f);
 
             float glow = state == State.Stunned
                 ? (Mathf.PerlinNoise(t * 12f, 0f) > 0.5f ? 0.6f : 0.1f)     // flickers while stunned
