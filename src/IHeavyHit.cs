@@ -1,10 +1,4 @@
-using System;
-using System.Runtime.CompilerServices;
-using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
-using UnityEngine.AI;
-using Random = UnityEngine.Random;
 
 namespace Wendigo;
 

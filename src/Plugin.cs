@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using REPOLib;
-using REPOLib.Modules;
 using UnityEngine;
 using UnityEngine.AI;
 using REPOLib.Objects.Sdk;

@@ -11,11 +11,9 @@
  */
 using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.AI;
-using UnityEngine.Events;
 
 namespace Wendigo
 {

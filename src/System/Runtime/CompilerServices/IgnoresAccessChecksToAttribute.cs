@@ -1,5 +1,3 @@
-using System;
-
 [assembly: System.Runtime.CompilerServices.IgnoresAccessChecksTo("Assembly-CSharp")]
 
 namespace System.Runtime.CompilerServices
