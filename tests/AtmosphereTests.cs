@@ -4,7 +4,7 @@ using Wendigo;
 using Xunit;
 using State = Wendigo.WendigoAI.State;
 
-/// Job 12: lights, eye light, wind, footsteps and pose follow the enemy.
+/// Lights, eye light, wind, footsteps and pose follow the enemy.
 public class AtmosphereTests : World
 {
     private static Light Lamp(Vector3 at)

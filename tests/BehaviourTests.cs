@@ -5,7 +5,7 @@ using Wendigo;
 using Xunit;
 using State = Wendigo.WendigoAI.State;
 
-/// Job 6: the enemy's behaviour on the master, and the senses, reach and give-ups it rests on.
+/// The enemy's behaviour on the master, and the senses, reach and give-ups it rests on.
 public class BehaviourTests : World
 {
     [Fact]

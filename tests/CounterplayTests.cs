@@ -4,7 +4,7 @@ using Wendigo;
 using Xunit;
 using State = Wendigo.WendigoAI.State;
 
-/// Jobs 9 and 10: heavy hits, grabs and death.
+/// Heavy hits, grabs and death.
 public class CounterplayTests : World
 {
     private WendigoAI Roaming()

@@ -3,7 +3,7 @@ using UnityEngine;
 using Wendigo;
 using Xunit;
 
-/// Jobs 7 and 8: the frost gaze on the local player, and the ice.
+/// The frost gaze on the local player, and the ice.
 public class FrostTests : World
 {
     private const string FastGaze = "[Gaze]\nFillTimeFar = 2\nFillTimeNear = 1\n[Wendigo]\nSpeed = 0.5\n";

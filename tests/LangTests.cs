@@ -6,7 +6,7 @@ using UnityEngine.Localization.Settings;
 using Wendigo;
 using Xunit;
 
-/// Job 11: the enemy's name in the language in effect.
+/// The enemy's name in the language in effect.
 public class LangTests : World
 {
     private EnemyParent Named(string cfg, string locale)

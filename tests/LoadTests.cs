@@ -5,7 +5,7 @@ using UnityEngine;
 using Wendigo;
 using Xunit;
 
-/// Jobs 1 to 3: loading, the settings file and the tier.
+/// Loading, the settings file and the tier.
 public class LoadTests : World
 {
     [Fact]

@@ -5,7 +5,7 @@ using Wendigo;
 using Xunit;
 using State = Wendigo.WendigoAI.State;
 
-/// Job 13: states, events and ice go through Photon; a client reports only its own freeze.
+/// States, events and ice go through Photon; a client reports only its own freeze.
 public class MultiplayerTests : World
 {
     private PlayerAvatar me, other;

@@ -4,7 +4,7 @@ using UnityEngine;
 using Wendigo;
 using Xunit;
 
-/// Jobs 4 and 5: the bonus copy and the debug spawn key, and the quiet point they rest on.
+/// The bonus copy and the debug spawn key, and the quiet point they rest on.
 public class SpawnTests : World
 {
     [Fact]
